@@ -1,0 +1,5 @@
+namespace EvlaRio.Setup {
+
+    static partial class OldProfileImport {
+    }
+}
