@@ -17,9 +17,6 @@ namespace EvlaRio.Setup
         private const string UidProperty =
             "http://schemas.microsoft.com/mapi/string/{00020329-0000-0000-C000-000000000046}/GalvavoUid/0x0000001F";
 
-        /// <summary>Nimmt die Protokollzeilen des Einlesens entgegen.</summary>
-        public static Action<string> Log;
-
         private const int FolderCalendar = 9;
         private const int FolderContacts = 10;
         private const int FolderTasks = 13;
