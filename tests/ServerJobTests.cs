@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using EvlaRio.Core.Api;
 using EvlaRio.Setup;
 using EvlaRio.Uebernahme;
@@ -62,11 +63,11 @@ namespace EvlaRio.Tests
         }
 
         [Fact]
-        public void UploadAsync_listet_422_und_beendet_die_Art_bei_403()
+        public async Task UploadAsync_listet_422_und_beendet_die_Art_bei_403()
         {
             string token;
             using (var client = new ApiClient(_server.Address, "GEHEIM"))
-                token = client.ImportAccessAsync(Mailbox, "Test", CancellationToken.None).Result.Token;
+                token = (await client.ImportAccessAsync(Mailbox, "Test", CancellationToken.None)).Token;
             var data = new OldData { Profile = "Test" };
             foreach (var (key, start, end) in new[] { ("e1", 100L, 200L), ("e2", 300L, 100L), ("e3", 400L, 500L), ("e4", 600L, 700L) })
                 data.Events.Add(new KeyValuePair<string, CalendarEvent>(key, new CalendarEvent { Subject = key, Start = start, End = end }));
@@ -76,7 +77,7 @@ namespace EvlaRio.Tests
             var reports = 0;
             var progress = new SyncProgress(line => { if (line.StartsWith("Termine") && ++reports == 4) _server.Locked.Add(Mailbox); });
 
-            var summary = OldProfileImport.UploadAsync(_server.Address, token, Mailbox, data, progress, CancellationToken.None).Result;
+            var summary = await OldProfileImport.UploadAsync(_server.Address, token, Mailbox, data, progress, CancellationToken.None);
 
             Assert.Equal(Mailbox + ": 2 Termine, 0 Kontakte und 0 Aufgaben aus dem Profil „Test“ übernommen " +
                 "(Der Termin endet vor seinem Beginn.; Kein Zugriff auf das Postfach " + Mailbox + ".).", summary);
