@@ -22,16 +22,23 @@ namespace EvlaRio.Tests
             new RunForm(_server.Address, new SetupStart { Token = token }, new SetupMailbox { Address = Mailbox }, new List<SourceFolder>(), files));
 
         [Fact]
-        public void Dateien_werden_uebernommen_und_zu_grosse_genannt()
+        public void Dateien_werden_uebernommen_und_zu_grosse_oder_gesperrte_genannt()
         {
             var big = Path.Combine(_dir, "gross.ics");
             File.WriteAllBytes(big, new byte[10 * 1024 * 1024 + 1]);
-            var (form, text) = Run("GEHEIM", Path.Combine(Dialog.Root, "stubs", "Server", "a.ics"), Path.Combine(Dialog.Root, "stubs", "Server", "b.vcf"), big);
+            var locked = Path.Combine(_dir, "gesperrt.ics");
+            File.WriteAllText(locked, "BEGIN:VCALENDAR\r\nEND:VCALENDAR\r\n");
+            (RunForm Form, string Text) run;
+            // Ein anderes Programm hält die Datei offen.
+            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                run = Run("GEHEIM", Path.Combine(Dialog.Root, "stubs", "Server", "a.ics"), locked, Path.Combine(Dialog.Root, "stubs", "Server", "b.vcf"), big);
+            var (form, text) = run;
 
             Assert.True(form.Done, text);
             Assert.Contains("Fertig. Übernommen in " + Mailbox, text);
             Assert.Contains("Aus Dateien: 1 Termine, 1 Kontakte und 1 Aufgaben.", text);
             Assert.Contains("gross.ics: größer als 10 MB, bitte aufteilen", text);
+            Assert.Contains("  • gesperrt.ics: ", text);
             Assert.Contains(Mailbox + "/erika-muster@example.de", _server.Contacts.Keys);
         }
 

@@ -266,8 +266,13 @@ namespace EvlaRio.Uebernahme
                     }
 
                     // The size counts raw bytes, not the Base64 text, which is about a third
-                    // larger. 18 MB of files becomes roughly 24 MB in the request.
-                    batch.Add(new ImportFile { Name = name, Data = Convert.ToBase64String(File.ReadAllBytes(file)) });
+                    // larger. 18 MB of files becomes roughly 24 MB in the request. A file that
+                    // cannot be read (for example, locked by another program) is reported and
+                    // skipped as well.
+                    string data;
+                    try { data = Convert.ToBase64String(File.ReadAllBytes(file)); }
+                    catch (IOException error) { problems.Add(name + ": " + error.Message); continue; }
+                    batch.Add(new ImportFile { Name = name, Data = data });
                     size += length;
                 }
 
