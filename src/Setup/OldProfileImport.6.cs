@@ -1,5 +1,0 @@
-namespace EvlaRio.Setup {
-
-    static partial class OldProfileImport {
-    }
-}
