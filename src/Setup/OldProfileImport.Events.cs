@@ -1,22 +1,24 @@
 using System;
 using System.Runtime.InteropServices;
+using EvlaRio.Core.Api;
+using EvlaRio.Core.Sync;
 
 namespace EvlaRio.Setup
 {
     internal static partial class OldProfileImport
     {
-        private static EvlaRio.Core.Api.CalendarEvent ReadEvent(dynamic item)
+        private static CalendarEvent ReadEvent(dynamic item)
         {
             bool reminderSet = item.ReminderSet;
-            var ev = new EvlaRio.Core.Api.CalendarEvent
+            var ev = new CalendarEvent
             {
                 Subject = (string)item.Subject ?? "",
                 Location = (string)item.Location ?? "",
                 Body = (string)item.Body ?? "",
                 AllDay = (bool)item.AllDayEvent,
-                Start = EvlaRio.Core.Sync.OutlookMapping.ToUnix((DateTime)item.StartUTC),
-                End = EvlaRio.Core.Sync.OutlookMapping.ToUnix((DateTime)item.EndUTC),
-                Busy = EvlaRio.Core.Sync.OutlookMapping.Busy((int)item.BusyStatus),
+                Start = OutlookMapping.ToUnix((DateTime)item.StartUTC),
+                End = OutlookMapping.ToUnix((DateTime)item.EndUTC),
+                Busy = OutlookMapping.Busy((int)item.BusyStatus),
                 Private = ((int)item.Sensitivity == 2),
                 Reminder = reminderSet ? (int)item.ReminderMinutesBeforeStart : (int?)null
             };
@@ -25,13 +27,13 @@ namespace EvlaRio.Setup
             dynamic pattern = item.GetRecurrencePattern();
             try
             {
-                var pt = (int)pattern.RecurrenceType;
-                bool yearly = pt == 5 || pt == 6;
+                var recurrenceType = (int)pattern.RecurrenceType;
+                bool yearly = recurrenceType == RecursYearly || recurrenceType == RecursYearNth;
                 bool noEndDate = pattern.NoEndDate;
-                var p = new EvlaRio.Core.Sync.OutlookPattern
+                var p = new OutlookPattern
                 {
-                    Type = pt,
-                    Interval = yearly ? EvlaRio.Core.Sync.OutlookMapping.YearsFromOutlookInterval(
+                    Type = recurrenceType,
+                    Interval = yearly ? OutlookMapping.YearsFromOutlookInterval(
                                Try<int>(() => (int)pattern.Interval)) : Math.Max(1, Try<int>(() => (int)pattern.Interval)),
                     DayOfWeekMask = Try<int>(() => (int)pattern.DayOfWeekMask),
                     DayOfMonth = Try<int>(() => (int)pattern.DayOfMonth),
@@ -42,41 +44,41 @@ namespace EvlaRio.Setup
                     Occurrences = Try<int>(() => (int)pattern.Occurrences)
                 };
                 var tz = TimeZoneInfo.Local;
-                ev.Recurrence = EvlaRio.Core.Sync.OutlookMapping.FromOutlook(p,
+                ev.Recurrence = OutlookMapping.FromOutlook(p,
                     ((DateTime)pattern.StartTime).TimeOfDay, tz);
-                dynamic ex = pattern.Exceptions;
-                int count = (int)ex.Count;
+                dynamic exceptions = pattern.Exceptions;
+                int count = (int)exceptions.Count;
                 for (int i = 1; i <= count; i++)
                 {
-                    dynamic e = ex.Item(i);
+                    dynamic exception = exceptions.Item(i);
                     try
                     {
-                        long orig = EvlaRio.Core.Sync.OutlookMapping.ToUnix(
+                        long orig = OutlookMapping.ToUnix(
                             TimeZoneInfo.ConvertTimeToUtc(
-                                DateTime.SpecifyKind((DateTime)e.OriginalDate, DateTimeKind.Unspecified), tz));
-                        if ((bool)e.Deleted)
+                                DateTime.SpecifyKind((DateTime)exception.OriginalDate, DateTimeKind.Unspecified), tz));
+                        if ((bool)exception.Deleted)
                         {
-                            ev.Exceptions.Add(new EvlaRio.Core.Api.RecurrenceException { Original = orig, Deleted = true });
+                            ev.Exceptions.Add(new RecurrenceException { Original = orig, Deleted = true });
                             continue;
                         }
-                        dynamic o = e.AppointmentItem;
-                        ev.Exceptions.Add(new EvlaRio.Core.Api.RecurrenceException
+                        dynamic occurrence = exception.AppointmentItem;
+                        ev.Exceptions.Add(new RecurrenceException
                         {
                             Original = orig,
-                            Start = EvlaRio.Core.Sync.OutlookMapping.ToUnix((DateTime)o.StartUTC),
-                            End = EvlaRio.Core.Sync.OutlookMapping.ToUnix((DateTime)o.EndUTC),
-                            Subject = (string)o.Subject ?? "",
-                            Location = (string)o.Location ?? "",
-                            Body = (string)o.Body ?? "",
-                            Busy = EvlaRio.Core.Sync.OutlookMapping.Busy((int)o.BusyStatus)
+                            Start = OutlookMapping.ToUnix((DateTime)occurrence.StartUTC),
+                            End = OutlookMapping.ToUnix((DateTime)occurrence.EndUTC),
+                            Subject = (string)occurrence.Subject ?? "",
+                            Location = (string)occurrence.Location ?? "",
+                            Body = (string)occurrence.Body ?? "",
+                            Busy = OutlookMapping.Busy((int)occurrence.BusyStatus)
                         });
-                        Marshal.ReleaseComObject(o);
+                        Marshal.ReleaseComObject(occurrence);
                     }
                     catch (Exception)
                     {
                         // defekte Ausnahme wird übersprungen
                     }
-                    finally { Marshal.ReleaseComObject(e); }
+                    finally { Marshal.ReleaseComObject(exception); }
                 }
             }
             finally

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 using EvlaRio.Core.Api;
 
 namespace EvlaRio.Setup
@@ -71,7 +71,7 @@ namespace EvlaRio.Setup
             OldData data, Action<string, object> add)
         {
             object folder;
-            try { folder = storeObject.GetType().InvokeMember("GetDefaultFolder", System.Reflection.BindingFlags.InvokeMethod, null, storeObject, new object[] { kind }); }
+            try { folder = storeObject.GetType().InvokeMember("GetDefaultFolder", BindingFlags.InvokeMethod, null, storeObject, new object[] { kind }); }
             catch (COMException) { return; }
             ReadItems(folder, messageClass, address, data, add);
         }
@@ -80,9 +80,9 @@ namespace EvlaRio.Setup
             OldData data, Action<string, object> add)
         {
             object items = folderObject.GetType().InvokeMember("Items",
-                System.Reflection.BindingFlags.GetProperty, null, folderObject, null);
+                BindingFlags.GetProperty, null, folderObject, null);
             int count = (int)items.GetType().InvokeMember("Count",
-                System.Reflection.BindingFlags.GetProperty, null, items, null);
+                BindingFlags.GetProperty, null, items, null);
             // nur Elemente der gesuchten MessageClass uebernehmen
             for (int i = 1; i <= count; i++)
             {
@@ -90,16 +90,16 @@ namespace EvlaRio.Setup
                 try
                 {
                     item = items.GetType().InvokeMember("Item",
-                        System.Reflection.BindingFlags.InvokeMethod, null, items, new object[] { i });
-                    string messageclass = (string)item.GetType().InvokeMember("MessageClass",
-                        System.Reflection.BindingFlags.GetProperty, null, item, null);
-                    if (messageclass == null || !messageclass.StartsWith(messageClass, StringComparison.OrdinalIgnoreCase))
+                        BindingFlags.InvokeMethod, null, items, new object[] { i });
+                    string itemClass = (string)item.GetType().InvokeMember("MessageClass",
+                        BindingFlags.GetProperty, null, item, null);
+                    if (itemClass == null || !itemClass.StartsWith(messageClass, StringComparison.OrdinalIgnoreCase))
                         continue;
                     // Elemente mit gesetzter UID-Eigenschaft ueberspringen
                     if (HasGalvavoUid(item))
                         continue;
                     string entryId = (string)item.GetType().InvokeMember("EntryID",
-                        System.Reflection.BindingFlags.GetProperty, null, item, null);
+                        BindingFlags.GetProperty, null, item, null);
                     add(Key(address, entryId), item);
                 }
                 catch (Exception ex)
@@ -110,7 +110,7 @@ namespace EvlaRio.Setup
                 finally
                 {
                     if (item != null)
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(item);
+                        Marshal.ReleaseComObject(item);
                 }
             }
         }
@@ -120,9 +120,9 @@ namespace EvlaRio.Setup
             try
             {
                 object accessor = item.GetType().InvokeMember("PropertyAccessor",
-                    System.Reflection.BindingFlags.GetProperty, null, item, null);
+                    BindingFlags.GetProperty, null, item, null);
                 return !string.IsNullOrEmpty((string)accessor.GetType().InvokeMember("GetProperty",
-                    System.Reflection.BindingFlags.InvokeMethod, null, accessor,
+                    BindingFlags.InvokeMethod, null, accessor,
                     new object[] { UidProperty }));
             }
             catch (Exception) { return false; }

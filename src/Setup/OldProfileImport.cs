@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using EvlaRio.Core.Api;
 using EvlaRio.Core.Setup;
 using Microsoft.Win32;
 
@@ -95,14 +97,14 @@ namespace EvlaRio.Setup
                 {
                     OldData old = new OldData { Profile = profile };
                     result[address] = old;
-                    object account = OldProfileImport.StoreOf(session, address);
+                    object account = StoreOf(session, address);
                     if (account == null) { old.Problems.Add("Konto " + address + " nicht gefunden"); continue; }
                     ReadFolder(account, FolderCalendar, "IPM.Appointment", address, old, (key, item) =>
-                        old.Events.Add(new KeyValuePair<string, EvlaRio.Core.Api.CalendarEvent>(key, ReadEvent(item))));
+                        old.Events.Add(new KeyValuePair<string, CalendarEvent>(key, ReadEvent(item))));
                     ReadFolder(account, FolderContacts, "IPM.Contact", address, old, (key, item) =>
-                        old.Contacts.Add(new KeyValuePair<string, EvlaRio.Core.Api.Contact>(key, ReadContact(item))));
+                        old.Contacts.Add(new KeyValuePair<string, Contact>(key, ReadContact(item))));
                     ReadFolder(account, FolderTasks, "IPM.Task", address, old, (key, item) =>
-                        old.Tasks.Add(new KeyValuePair<string, EvlaRio.Core.Api.TaskEntry>(key, ReadTask(item))));
+                        old.Tasks.Add(new KeyValuePair<string, TaskEntry>(key, ReadTask(item))));
                     Log("Altes Profil „" + profile + "“, " + address + ": " +
                         old.Events.Count + " Termine, " + old.Contacts.Count + " Kontakte, " +
                         old.Tasks.Count + " Aufgaben" +
@@ -113,8 +115,8 @@ namespace EvlaRio.Setup
             {
                 try { if (session != null) session.Logoff(); } catch (Exception) { }
                 try { outlook.Quit(); } catch (Exception) { }
-                if (session != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(session);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(outlook);
+                if (session != null) Marshal.FinalReleaseComObject(session);
+                Marshal.FinalReleaseComObject(outlook);
             }
             return result;
         }
