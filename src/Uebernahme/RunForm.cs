@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using EvlaRio.Core.Api;
 using EvlaRio.Outlook;
@@ -83,7 +84,7 @@ namespace EvlaRio.Uebernahme
             Look.Say(_status, text, false);
         }
 
-        async System.Threading.Tasks.Task RunAsync()
+        async Task RunAsync()
         {
             // Progress captures the UI context here, because RunAsync starts on the UI thread from
             // Shown.
@@ -156,7 +157,7 @@ namespace EvlaRio.Uebernahme
         }
 
         /// <summary>Liest alles aus Outlook (im STA-Thread) und schickt es unter dem Namen des neuen Postfachs.</summary>
-        async System.Threading.Tasks.Task<string> OutlookAsync(string token, IProgress<string> progress, CancellationToken ct)
+        async Task<string> OutlookAsync(string token, IProgress<string> progress, CancellationToken ct)
         {
             var all = new OldData { Profile = "Outlook" };
             // One ordinal set is shared by events, contacts and tasks across all groups. The first
@@ -174,7 +175,7 @@ namespace EvlaRio.Uebernahme
                 while (OutlookSources.OutlookRunning())
                 {
                     Say("Outlook ist geöffnet. Bitte schließen Sie Outlook, dann geht es von selbst weiter.");
-                    await System.Threading.Tasks.Task.Delay(1000, ct);
+                    await Task.Delay(1000, ct);
                 }
 
                 var chosen = group.ToList();
@@ -213,7 +214,7 @@ namespace EvlaRio.Uebernahme
         }
 
         /// <summary>Schickt die gewählten Dateien in Portionen.</summary>
-        async System.Threading.Tasks.Task<List<string>> FilesAsync(string token, IProgress<string> progress, CancellationToken ct)
+        async Task<List<string>> FilesAsync(string token, IProgress<string> progress, CancellationToken ct)
         {
             var lines = new List<string>();
             var batch = new List<ImportFile>();
@@ -224,7 +225,7 @@ namespace EvlaRio.Uebernahme
             // Die lange Wartezeit gilt nur für das Hochladen der Dateien.
             using (var client = new ApiClient(_server, token, timeout: TimeSpan.FromMinutes(10)))
             {
-                async System.Threading.Tasks.Task UploadBatch()
+                async Task UploadBatch()
                 {
                     if (batch.Count == 0)
                     {

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Windows.Forms;
-
 namespace EvlaRio.Uebernahme {
     sealed class SourceFolder {
         public string Profile, PstFile, Store, StoreId, EntryId, Path;
