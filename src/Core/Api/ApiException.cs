@@ -28,7 +28,6 @@ namespace EvlaRio.Core.Api
             {
                 switch (Kind)
                 {
-                    case ApiErrorKind.Unauthorized: return "Die Anmeldung ist ungültig oder abgelaufen. Bitte melden Sie sich noch einmal an.";
                     case ApiErrorKind.Forbidden: return "Dafür fehlt die Berechtigung: " + Message;
                     case ApiErrorKind.NotFound: return "Das Postfach oder der Ordner wurde auf dem Server nicht gefunden: " + Message;
                     case ApiErrorKind.Validation: return "Der Server hat die Daten nicht angenommen: " + Message;
